@@ -43,12 +43,18 @@ BOOL GetNamedPipeServerProcessId(intptr_t pipe, uint32_t *pid)
     return 1;
 }
 
-/* A process handle holds the pid; there is one only while /proc/<pid> exists. */
-void *OpenProcess(uint32_t rights, BOOL inherit, uint32_t pid)
+/* A process exists while /proc/<pid> does. */
+static int exists(uint32_t pid)
 {
     char dir[32];
     snprintf(dir, sizeof dir, "/proc/%u", pid);
-    if (access(dir, F_OK) != 0) return NULL;
+    return access(dir, F_OK) == 0;
+}
+
+/* A process handle holds the pid; there is one only while the process exists. */
+void *OpenProcess(uint32_t rights, BOOL inherit, uint32_t pid)
+{
+    if (!exists(pid)) return NULL;
     uint32_t *h = malloc(sizeof *h);
     *h = pid;
     return h;
@@ -117,11 +123,11 @@ static char *field(const char *file, const char *key)
 BOOL QueryServiceStatusEx(char *service, int level, uint8_t *buffer, int size, int *needed)
 {
     uint32_t status[9] = { 0x10, 1 };
-    char *pid = field(service, "pid"), dir[64];
-    *needed = sizeof status;
-    snprintf(dir, sizeof dir, "/proc/%s", pid);
-    if (*pid && access(dir, F_OK) == 0) { status[1] = 4; status[7] = strtoul(pid, NULL, 10); }
+    char *pid = field(service, "pid");
+    uint32_t id = strtoul(pid, NULL, 10);
     free(pid);
+    *needed = sizeof status;
+    if (id && exists(id)) { status[1] = 4; status[7] = id; }
     if (size < (int)sizeof status) return 0;
     memcpy(buffer, status, sizeof status);
     return 1;

@@ -8,30 +8,30 @@ using Xunit;
 public class PipeCheckTests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/tallerex-pipecheck.exe");
 
     static (int Code, string Output) Run(Dictionary<string, string?>? env, params string[] args)
     {
-        var psi = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Path.Combine(Root, "src/bin/Debug/net48/tallerex-pipecheck.exe"));
-        foreach (var arg in args) psi.ArgumentList.Add(arg);
+        var psi = new ProcessStartInfo("mono", new[] { Exe }.Concat(args)) { RedirectStandardOutput = true };
         psi.Environment["LD_PRELOAD"] = Path.Combine(Root, "stubs/libkernel32.so");
         psi.Environment["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs");
         foreach (var (key, value) in env ?? new()) if (value == null) psi.Environment.Remove(key); else psi.Environment[key] = value;
-        using var p = Process.Start(psi)!;
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, output);
+        return Start(psi);
     }
 
     static string Exec(string file, params string[] args)
     {
-        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true };
-        foreach (var arg in args) psi.ArgumentList.Add(arg);
+        var (code, output) = Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true });
+        Assert.True(code == 0, file + " failed");
+        return output.Trim();
+    }
+
+    static (int Code, string Output) Start(ProcessStartInfo psi)
+    {
         using var p = Process.Start(psi)!;
         string output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        Assert.True(p.ExitCode == 0, file + " failed");
-        return output.Trim();
+        return (p.ExitCode, output);
     }
 
     static string Error(string why) => "{\"error\":\"" + why + "\"}";
@@ -115,7 +115,7 @@ public class PipeCheckTests
         var files = new SignerFiles(dir, Path.Combine(dir, "cert.pem"), cert.Thumbprint);
         File.WriteAllText(files.Cert, cert.ExportCertificatePem());
         File.WriteAllText(Path.Combine(dir, "key.pem"), rsa.ExportPkcs8PrivateKeyPem());
-        File.Copy(Path.Combine(Root, "src/bin/Debug/net48/tallerex-pipecheck.exe"), files.Plain);
+        File.Copy(Exe, files.Plain);
         Exec("osslsigncode", "sign", "-certs", files.Cert, "-key", Path.Combine(dir, "key.pem"), "-in", files.Plain, "-out", files.Signed);
         var bytes = File.ReadAllBytes(files.Signed);
         bytes[new FileInfo(files.Plain).Length / 2] ^= 0xff;

@@ -136,7 +136,7 @@ public class PipeCheckTests
         Assert.Equal(0, code);
         Assert.Equal(new (string?, int, string?)[] {
             ("Valid", 0, f.Thumbprint), ("NotSigned", unchecked((int)0x800B0100), null), ("HashMismatch", unchecked((int)0x80096010), null),
-            ("Missing", 0, null), ("Error", -2146762749, null) }, Signers(output));
+            ("Missing", 0, null), ("Error", unchecked((int)0x800B0003), null) }, Signers(output));
     }
 
     [Fact]
